@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EasyWin.Tests
+{
+    // One UI thread for the whole run, and the stub site served on a free port.
+    static class Ui
+    {
+        static readonly SynchronizationContext Context;
+        public static readonly string Site;
+        public static string Dir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        static Ui()
+        {
+            var ready = new ManualResetEvent(false);
+            SynchronizationContext ctx = null;
+            var t = new Thread(() =>
+            {
+                ctx = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(ctx);
+                ready.Set();
+                Application.Run();
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
+            t.Start();
+            ready.WaitOne();
+            Context = ctx;
+
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            string root = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/site"));
+            var server = Process.Start(new ProcessStartInfo("python3",
+                "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + root + "\"") { UseShellExecute = false, RedirectStandardError = true });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
+            Site = "http://127.0.0.1:" + port;
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        // Runs an async scenario on the UI thread and waits for it; open shell windows are closed after.
+        public static void Run(Func<Task> body)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Context.Post(async _ =>
+            {
+                try { await body(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+                finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); }
+            }, null);
+            if (!done.Task.Wait(120000)) throw new TimeoutException("scenario did not finish");
+            done.Task.GetAwaiter().GetResult();
+        }
+
+        public static async Task Until(Func<bool> cond, string what, int ms = 20000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!cond())
+            {
+                if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("waited for " + what);
+                await Task.Delay(50);
+            }
+        }
+
+        public static Config Cfg()
+        {
+            return new Config
+            {
+                Mode = "login",
+                SuccessUrlFlag = "main.html",
+                LoginUrlFlag = "login.html",
+                Login = new WindowOptions { Url = Site + "/login.html", Width = 420, Height = 520, Round = 12 },
+                Main = new WindowOptions { Url = Site + "/main.html", Width = 900, Height = 600, Caption = true }
+            };
+        }
+
+        public static WebView2 Web(Form w) { return w.Controls.OfType<WebView2>().First(); }
+
+        public static async Task<string> Eval(Form w, string js) { return await Web(w).CoreWebView2.ExecuteScriptAsync(js); }
+
+        public static string Url(Form w) { return Web(w).CoreWebView2 == null ? "" : Web(w).CoreWebView2.Source ?? ""; }
+
+        public static T Get<T>(object o, string field)
+        {
+            return (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        public static object Call(object o, string method, params object[] args)
+        {
+            return o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+        }
+    }
+}
