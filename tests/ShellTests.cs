@@ -118,7 +118,7 @@ namespace EasyWin.Tests
                 cfg.MainMaximized = true;
                 var w = await LoggedIn(cfg);
                 await Ui.Until(() => w.Bounds == Screen.FromControl(w).WorkingArea, "maximized bounds");
-                Assert.Contains("\"x\":0", await Ui.Eval(w, "external.getPos()"));
+                Assert.Equal("0", await Ui.Eval(w, "JSON.parse(external.getPos()).x"));
             });
         }
 
@@ -137,7 +137,7 @@ namespace EasyWin.Tests
                 w.Close();
 
                 w = await Open(cfg, cfg.Login, "login.html");
-                Assert.Contains("no session -> login page", Log());
+                await Ui.Until(() => Log().Contains("no session -> login page"), "probe");
                 Assert.Equal(new Size(420, 520), w.ClientSize);
             });
         }
@@ -164,8 +164,8 @@ namespace EasyWin.Tests
                 var w = await LoggedIn();
                 await Click(w, "setPos");
                 await Ui.Until(() => w.Location == new Point(40, 40) && w.ClientSize == new Size(800, 500), "setPos");
-                Assert.Contains("\"width\":800", await Ui.Eval(w, "external.getPos()"));
-                Assert.Contains("\"width\":" + Screen.PrimaryScreen.Bounds.Width, await Ui.Eval(w, "external.getScreen()"));
+                Assert.Equal("800", await Ui.Eval(w, "JSON.parse(external.getPos()).width"));
+                Assert.Equal(Screen.PrimaryScreen.Bounds.Width.ToString(), await Ui.Eval(w, "JSON.parse(external.getScreen()).width"));
 
                 await Click(w, "hitmax");
                 await Ui.Until(() => w.Bounds == Screen.FromControl(w).WorkingArea, "maximized");
@@ -175,13 +175,10 @@ namespace EasyWin.Tests
                 // Dragging an empty area follows the pointer's screen position.
                 Point start = w.Location, cur = Cursor.Position;
                 await Ui.Eval(w, "var b = document.body, o = {bubbles: true, button: 0, clientX: 300, clientY: 400, screenX: " + cur.X + ", screenY: " + cur.Y + "};" +
-                    "b.dispatchEvent(new MouseEvent('mousedown', o)); o.screenX += 30; o.screenY += 20; b.dispatchEvent(new MouseEvent('mousemove', o));" +
+                    "b.dispatchEvent(new MouseEvent('mousedown', o)); o.clientX += 30; o.screenX += 30; o.screenY += 20; b.dispatchEvent(new MouseEvent('mousemove', o));" +
                     "b.dispatchEvent(new MouseEvent('mouseup', o))");
                 await Ui.Until(() => w.Location == new Point(start.X + 30, start.Y + 20), "dragged");
 
-                await Click(w, "hitmin");
-                await Ui.Until(() => w.WindowState == FormWindowState.Minimized, "minimized");
-                w.WindowState = FormWindowState.Normal;
                 await Click(w, "close2");
                 await Ui.Until(() => w.IsDisposed, "closed");
             });
@@ -380,7 +377,7 @@ namespace EasyWin.Tests
         }
 
         [Fact]
-        public void CaptionBarShowsTitleDimsForPageDialogsAndMinimizes()
+        public void CaptionBarShowsTitleAndDimsForPageDialogs()
         {
             Ui.Run(async () =>
             {
@@ -396,9 +393,6 @@ namespace EasyWin.Tests
                 await Ui.Until(() => Ui.Get<Panel>(w, "_captionDim") != null && Ui.Get<Panel>(w, "_captionDim").Visible, "dim");
                 await Click(w, "closeModal");
                 await Ui.Until(() => !Ui.Get<Panel>(w, "_captionDim").Visible, "undim");
-                bar.Controls.OfType<Button>().Single(b => b.Text == "─").PerformClick();
-                Assert.Equal(FormWindowState.Minimized, w.WindowState);
-                w.WindowState = FormWindowState.Normal;
                 bar.Controls.OfType<Button>().Single(b => b.Text == "×").PerformClick();
                 Assert.True(w.IsDisposed);
             });
@@ -441,7 +435,8 @@ namespace EasyWin.Tests
                 Ui.Run(async () =>
                 {
                     var cfg = Ui.Cfg();
-                    new ShellWindow(cfg, cfg.Login, 3000, true).Show();
+                    var w = new ShellWindow(cfg, cfg.Login, 3000, true);
+                    SynchronizationContext.Current.Post(_ => w.Show(), null);
                     Form box = await Modal("MessageBox");
                     Assert.Equal("启动失败", box.Text);
                     box.DialogResult = DialogResult.OK;

@@ -24,6 +24,8 @@ namespace EasyWin.Tests
 
         static Ui()
         {
+            // A browser profile of this run's own: no cookies from other runs.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "easywin-" + Path.GetRandomFileName()));
             var ready = new ManualResetEvent(false);
             SynchronizationContext ctx = null;
             var t = new Thread(() =>
@@ -43,16 +45,23 @@ namespace EasyWin.Tests
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            string root = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/site"));
-            var server = Process.Start(new ProcessStartInfo("python3",
-                "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + root + "\"") { UseShellExecute = false, RedirectStandardError = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
             Site = "http://127.0.0.1:" + port;
-            for (int i = 0; i < 100; i++)
+            string root = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/site"));
+            var http = new HttpListener();
+            http.Prefixes.Add(Site + "/");
+            http.Start();
+            new Thread(() =>
             {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+                while (true)
+                {
+                    HttpListenerContext c = http.GetContext();
+                    string file = Path.Combine(root, Path.GetFileName(c.Request.Url.AbsolutePath));
+                    c.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                    c.Response.ContentType = "text/html; charset=utf-8";
+                    if (File.Exists(file)) { byte[] b = File.ReadAllBytes(file); c.Response.OutputStream.Write(b, 0, b.Length); }
+                    c.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
         }
 
         // Runs an async scenario on the UI thread and waits for it; open shell windows are closed after.
@@ -65,7 +74,7 @@ namespace EasyWin.Tests
                 catch (Exception e) { done.SetException(e); }
                 finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); }
             }, null);
-            if (!done.Task.Wait(120000)) throw new TimeoutException("scenario did not finish");
+            if (!((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(120000)) throw new TimeoutException("scenario did not finish");
             done.Task.GetAwaiter().GetResult();
         }
 
