@@ -38,6 +38,15 @@ namespace EasyWin
             }
         }
 
+        // The window it shadows (Spread inside its bounds) stays above it.
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            if (!Visible) return;
+            foreach (Form f in Application.OpenForms)
+                if (f != this && Rectangle.Inflate(f.Bounds, Spread, Spread) == Bounds) BeginInvoke((Action)f.BringToFront);
+        }
+
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);

@@ -1169,6 +1169,7 @@ namespace EasyWin
             // One bounds computation drives the window rect, the geometry sync
             // and the transition.
             SetTransparent(_cfg.Main.Transparent || _cfg.Main.Acrylic);
+            if (_cfg.Main.Caption && _captionBar == null) BuildCaptionBar(string.IsNullOrEmpty(_cfg.Main.Title) ? _cfg.Title : _cfg.Main.Title);
             SetCaption(_cfg.Main.Caption);
             SetRound(_cfg.Main.Round);
             FormBorderStyle = _cfg.Main.Border ? FormBorderStyle.FixedSingle : FormBorderStyle.None;

@@ -381,11 +381,9 @@ namespace EasyWin.Tests
         {
             Ui.Run(async () =>
             {
-                (await LoggedIn()).Close();
                 var cfg = Ui.Cfg();
-                cfg.Mode = "main";
                 cfg.Main.Title = "主窗口";
-                var w = await Open(cfg, cfg.Main, "main.html");
+                var w = await LoggedIn(cfg);
                 var bar = Ui.Get<Panel>(w, "_captionBar");
                 Assert.True(bar.Visible);
                 Assert.Equal("主窗口", bar.Controls.OfType<Label>().Single().Text);
