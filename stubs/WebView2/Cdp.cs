@@ -62,6 +62,8 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 if (_proc == null || _proc.HasExited) return;
+                // A clean close first, so the profile (cookies) is written.
+                Send("Browser.close").Wait(3000);
                 _proc.StandardInput.Close();
                 _proc.WaitForExit(5000);
             }
