@@ -95,11 +95,12 @@ namespace EasyWin.Tests
         }
 
         [Fact]
-        public void LoginFormSwitchesToMainByTheUrlFlag()
+        public void LoginFormSwitchesToMainWhenTheUrlLeavesTheLoginPage()
         {
             Ui.Run(async () =>
             {
                 var cfg = Ui.Cfg();
+                cfg.SuccessUrlFlag = "";
                 var w = await Open(cfg, cfg.Login, "login.html");
                 await Ui.Eval(w, "document.getElementById('user').value = 'u'; document.getElementById('login').click()");
                 await Loaded(w, "main.html");
