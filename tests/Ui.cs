@@ -50,11 +50,20 @@ namespace EasyWin.Tests
             var http = new HttpListener();
             http.Prefixes.Add(Site + "/");
             http.Start();
+            // Mono cannot unload the test domain while these threads wait in native code: end them first.
+            AppDomain.CurrentDomain.DomainUnload += (s, e) =>
+            {
+                Context.Post(_ => Application.Exit(), null);
+                t.Join(10000);
+                http.Close();
+            };
             new Thread(() =>
             {
-                while (true)
+                while (http.IsListening)
                 {
-                    HttpListenerContext c = http.GetContext();
+                    HttpListenerContext c;
+                    try { c = http.GetContext(); }
+                    catch (Exception) { return; }
                     string file = Path.Combine(root, Path.GetFileName(c.Request.Url.AbsolutePath));
                     c.Response.StatusCode = File.Exists(file) ? 200 : 404;
                     c.Response.ContentType = "text/html; charset=utf-8";
