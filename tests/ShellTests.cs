@@ -13,9 +13,9 @@ namespace EasyWin.Tests
     // The jobs, through ShellWindow on the stub site in the Chromium stand-in.
     public class ShellTests
     {
-        static async Task<ShellWindow> Open(Config cfg, WindowOptions opt, string page, bool primary = true)
+        static async Task<ShellWindow> Open(Config cfg, WindowOptions opt, string page)
         {
-            var w = new ShellWindow(cfg, opt, 3000, primary);
+            var w = new ShellWindow(cfg, opt, 3000, true);
             w.Show();
             await Loaded(w, page);
             return w;

@@ -119,10 +119,5 @@ namespace EasyWin.Tests
         {
             return (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
         }
-
-        public static object Call(object o, string method, params object[] args)
-        {
-            return o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
-        }
     }
 }
