@@ -24,7 +24,7 @@ namespace EasyWin.Tests
         static async Task Loaded(ShellWindow w, string page)
         {
             await Ui.Until(() => w.Visible && Ui.Url(w).Contains(page), page);
-            while (await Ui.Eval(w, "document.readyState + typeof external.loginOk") != "\"completefunction\"") await Task.Delay(50);
+            await PageIs(w, "document.readyState + typeof external.loginOk", "\"completefunction\"");
         }
 
         static async Task Click(ShellWindow w, string id)
@@ -50,14 +50,20 @@ namespace EasyWin.Tests
             return f;
         }
 
-        static async Task OutIs(ShellWindow w, string expect)
+        // Waits until a script's JSON result in the page is the one expected.
+        static async Task PageIs(ShellWindow w, string js, string json)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (await Ui.Eval(w, "document.getElementById('out').textContent") != "\"" + expect + "\"")
+            while (await Ui.Eval(w, js) != json)
             {
-                if (sw.ElapsedMilliseconds > 10000) throw new TimeoutException("page output " + expect);
+                if (sw.ElapsedMilliseconds > 20000) throw new TimeoutException("page " + js + " = " + json);
                 await Task.Delay(50);
             }
+        }
+
+        static Task OutIs(ShellWindow w, string expect)
+        {
+            return PageIs(w, "document.getElementById('out').textContent", "\"" + expect + "\"");
         }
 
         static ToolStripItem MenuItem(ShellWindow w, string text)
@@ -265,7 +271,7 @@ namespace EasyWin.Tests
                 await Ui.Eval(w, "window.__mark = 1");
                 await RightClick(w);
                 MenuItem(w, "刷新").PerformClick();
-                while (await Ui.Eval(w, "typeof window.__mark") != "\"undefined\"") await Task.Delay(50);
+                await PageIs(w, "typeof window.__mark", "\"undefined\"");
                 await RightClick(w);
                 ToolStripItem about = MenuItem(w, "版权信息");
                 w.BeginInvoke((Action)(() => about.PerformClick()));
