@@ -62,10 +62,10 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 if (_proc == null || _proc.HasExited) return;
-                // A clean close first, so the profile (cookies) is written.
+                // A clean close first, so the profile (cookies) is written; the guard only kills a browser still running.
                 Send("Browser.close").Wait(3000);
-                _proc.StandardInput.Close();
                 _proc.WaitForExit(5000);
+                _proc.StandardInput.Close();
             }
             catch { }
         }
