@@ -308,7 +308,9 @@ namespace EasyWin
             VisibleChanged += (s, e) => SyncShadow();
             LocationChanged += (s, e) => SyncShadow();
             Activated += (s, e) => { SyncShadow(); EnsureHotkeys(); };
-            Application.AddMessageFilter(new ClickFilter(this));
+            var clickFilter = new ClickFilter(this);
+            Application.AddMessageFilter(clickFilter);
+            FormClosed += (s, e) => Application.RemoveMessageFilter(clickFilter);
             Activated += (s, e) => PlaceShadowBelow();
             FormClosed += (s, e) => CloseShadow();
             FormClosing += (s, e) => UnregisterAllHotkeys();
@@ -381,7 +383,7 @@ namespace EasyWin
             timer.Start();
 
             bool ok = await InitCore();
-            if (ok) timer.Stop();
+            if (ok) _web.NavigationCompleted += (s, e) => timer.Stop();
             if (!ok && IsRuntimeMissing())
             {
                 timer.Stop();
@@ -450,7 +452,7 @@ namespace EasyWin
                 if (NeedSessionProbe())
                 {
                     _checkPending = true;
-                    _currentUrl = _cfg.Main.Url;
+                    _currentUrl = ResolveUrl(_cfg.Main.Url);
                     ShowStatus("正在检查登录状态…");
                 }
                 else StartWatch();
@@ -923,6 +925,7 @@ namespace EasyWin
         {
             // Rebuild on every right-click so the navigation entries are enabled
             // against the current history.
+            if (_menu != null) { _menu.Dispose(); _menu.Font.Dispose(); }
             _menu = null;
             BuildMenu();
             _menu.Show(_web, new Point(x, y));
@@ -1144,7 +1147,8 @@ namespace EasyWin
 
         bool IsLoggedIn(string href)
         {
-            if (string.IsNullOrEmpty(href)) return false;
+            // The blank page before the first load and an error page are no login.
+            if (string.IsNullOrEmpty(href) || href.StartsWith("about:") || href.StartsWith("chrome-error:")) return false;
             if (!string.IsNullOrEmpty(_cfg.SuccessUrlFlag))
                 return href.IndexOf(_cfg.SuccessUrlFlag, StringComparison.OrdinalIgnoreCase) >= 0;
             return !string.IsNullOrEmpty(_cfg.LoginUrlFlag)

@@ -112,6 +112,15 @@ namespace EasyWin.Tests
                 await Loaded(w, "main.html");
                 await Ui.Until(() => w.ClientSize == new Size(900, 600), "main size");
                 Assert.True(Ui.Get<bool>(w, "_switched"));
+
+                // An error page holds no login flag either: it is no login.
+                cfg.Login.Url = "http://127.0.0.1:" + Ui.FreePort() + "/login.html";
+                w = new ShellWindow(cfg, cfg.Login, 3000, true);
+                w.Show();
+                await Ui.Until(() => Ui.Web(w).CoreWebView2 != null, "core");
+                await PageIs(w, "location.href", "\"chrome-error://chromewebdata/\"");
+                await Task.Delay(1500);
+                Assert.False(Ui.Get<bool>(w, "_switched"));
             });
         }
 
@@ -146,6 +155,26 @@ namespace EasyWin.Tests
                 w = await Open(cfg, cfg.Login, "login.html");
                 await Ui.Until(() => Log().Contains("no session -> login page"), "probe");
                 Assert.Equal(new Size(420, 520), w.ClientSize);
+                w.Close();
+
+                // A main page given as a file beside the program.
+                File.WriteAllText(Path.Combine(Ui.Dir, "main.html"), "<title>main</title>");
+                cfg.Main.Url = "main.html";
+                w = await Open(cfg, cfg.Login, "main.html");
+                Assert.StartsWith("file:///", Ui.Url(w));
+                w.Close();
+
+                // The window shows after the timeout while the main page is still loading.
+                var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                silent.Start();
+                try
+                {
+                    cfg.Main.Url = "http://" + silent.LocalEndpoint + "/main.html";
+                    w = new ShellWindow(cfg, cfg.Login, 1000, true);
+                    w.Show();
+                    await Ui.Until(() => w.Location.X > -30000, "window on screen", 6000);
+                }
+                finally { silent.Stop(); }
             });
         }
 

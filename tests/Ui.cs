@@ -41,11 +41,7 @@ namespace EasyWin.Tests
             ready.WaitOne();
             Context = ctx;
 
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Site = "http://127.0.0.1:" + port;
+            Site = "http://127.0.0.1:" + FreePort();
             string root = Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/site"));
             var http = new HttpListener();
             http.Prefixes.Add(Site + "/");
@@ -71,6 +67,16 @@ namespace EasyWin.Tests
                     c.Response.Close();
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        // A loopback port that nobody listens on.
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         // Runs an async scenario on the UI thread and waits for it; open shell windows are closed after.

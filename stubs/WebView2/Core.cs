@@ -206,7 +206,13 @@ namespace Microsoft.Web.WebView2.Core
             return Cdp.Json.Serialize(v["value"]).Replace("\\u003c", "<").Replace("\\u003e", ">").Replace("\\u0027", "'");
         }
 
-        public void Navigate(string uri) { Call("Page.navigate", new { url = uri }); }
+        public void Navigate(string uri)
+        {
+            // As the runtime: a relative or malformed URI is refused.
+            Uri u;
+            if (!Uri.TryCreate(uri, UriKind.Absolute, out u)) throw new ArgumentException("Value does not fall within the expected range.", "uri");
+            Call("Page.navigate", new { url = uri });
+        }
         public void Reload() { Call("Page.reload"); }
         public void GoBack() { Go(-1); }
         public void GoForward() { Go(1); }
