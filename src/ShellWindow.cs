@@ -1182,7 +1182,7 @@ namespace EasyWin
             _normalBounds = goal;
             Log("switched to main url=" + target + " goal=" + goal.Width + "x" + goal.Height + " maximized=" + _cfg.MainMaximized);
 
-            if (!string.IsNullOrEmpty(target) && target != href) NavigateTo(target);
+            if (!string.IsNullOrEmpty(target) && target != _web.CoreWebView2.Source) NavigateTo(target);
             Reveal();
             AnimateTo(goal);
         }

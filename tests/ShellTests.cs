@@ -135,6 +135,12 @@ namespace EasyWin.Tests
                 var w = await LoggedIn(cfg);
                 await Ui.Until(() => w.Bounds == Screen.FromControl(w).WorkingArea, "maximized bounds");
                 Assert.Equal("0", await Ui.Eval(w, "JSON.parse(external.getPos()).x"));
+                w.Close();
+
+                // loginOk with the main page's own URL goes there too.
+                w = await Open(cfg, cfg.Login, "login.html");
+                await Ui.Eval(w, "document.cookie = 'session=1;path=/'; external.loginOk('" + cfg.Main.Url + "')");
+                await Loaded(w, "main.html");
             });
         }
 
