@@ -381,6 +381,7 @@ namespace EasyWin
             timer.Interval = Math.Max(_timeout, 300);
             timer.Tick += (s, e) => { timer.Stop(); Reveal(); };
             timer.Start();
+            FormClosed += (s, e) => timer.Stop();
 
             bool ok = await InitCore();
             if (ok) _web.NavigationCompleted += (s, e) => timer.Stop();

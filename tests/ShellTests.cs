@@ -176,6 +176,10 @@ namespace EasyWin.Tests
                 try
                 {
                     cfg.Main.Url = "http://" + silent.LocalEndpoint + "/main.html";
+                    // One closed before its page comes: its watchdog must not fire on it.
+                    var closed = new ShellWindow(cfg, cfg.Login, 1000, true);
+                    closed.Show();
+                    closed.Close();
                     w = new ShellWindow(cfg, cfg.Login, 1000, true);
                     w.Show();
                     await Ui.Until(() => w.Location.X > -30000, "window on screen", 6000);
