@@ -1417,8 +1417,7 @@ namespace EasyWin
             try
             {
                 var res = await _web.CoreWebView2.ExecuteScriptAsync(DomProbeJs);
-                string decoded = res;
-                Log("dom " + decoded);
+                Log("dom " + res);
             }
             catch (Exception e) { Log("probe failed " + e.Message); }
         }
