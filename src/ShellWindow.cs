@@ -695,7 +695,7 @@ namespace EasyWin
         {
             try
             {
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 foreach (Control c in Controls)
                 {
                     if (!c.Visible || ReferenceEquals(c, _web)) continue;
