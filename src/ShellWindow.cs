@@ -1240,12 +1240,12 @@ namespace EasyWin
         {
             double t = (DateTime.Now - _animStart).TotalMilliseconds / AnimMs;
             if (t >= 1) { t = 1; _anim.Stop(); _animating = false; }
-            double e2 = 1 - Math.Pow(1 - t, 3);   // ease-out cubic
+            double eased = 1 - Math.Pow(1 - t, 3);   // ease-out cubic
             Bounds = new Rectangle(
-                (int)Math.Round(_animFrom.X + (_animTo.X - _animFrom.X) * e2),
-                (int)Math.Round(_animFrom.Y + (_animTo.Y - _animFrom.Y) * e2),
-                (int)Math.Round(_animFrom.Width + (_animTo.Width - _animFrom.Width) * e2),
-                (int)Math.Round(_animFrom.Height + (_animTo.Height - _animFrom.Height) * e2));
+                (int)Math.Round(_animFrom.X + (_animTo.X - _animFrom.X) * eased),
+                (int)Math.Round(_animFrom.Y + (_animTo.Y - _animFrom.Y) * eased),
+                (int)Math.Round(_animFrom.Width + (_animTo.Width - _animFrom.Width) * eased),
+                (int)Math.Round(_animFrom.Height + (_animTo.Height - _animFrom.Height) * eased));
             if (!_animating) { UpdateState(); SyncShadow(); }
         }
 
@@ -1461,14 +1461,14 @@ namespace EasyWin
         {
             if (!IsHandleCreated) return;
             UnregisterAllHotkeys();
-            bool a = true;
-            a &= RegisterHotkey(HOTKEY_HIDE, _cfg == null ? "" : _cfg.HotkeyHide);
-            a &= RegisterHotkey(HOTKEY_LOCK, _cfg == null ? "" : _cfg.HotkeyLock);
-            a &= RegisterHotkey(HOTKEY_RELOAD, _cfg == null ? "" : _cfg.HotkeyReload);
-            a &= RegisterHotkey(HOTKEY_BACK, _cfg == null ? "" : _cfg.HotkeyBack);
-            a &= RegisterHotkey(HOTKEY_FORWARD, _cfg == null ? "" : _cfg.HotkeyForward);
-            _hotkeysOk = a;
-            Log("hotkeys registered ok=" + a);
+            bool allOk = true;
+            allOk &= RegisterHotkey(HOTKEY_HIDE, _cfg == null ? "" : _cfg.HotkeyHide);
+            allOk &= RegisterHotkey(HOTKEY_LOCK, _cfg == null ? "" : _cfg.HotkeyLock);
+            allOk &= RegisterHotkey(HOTKEY_RELOAD, _cfg == null ? "" : _cfg.HotkeyReload);
+            allOk &= RegisterHotkey(HOTKEY_BACK, _cfg == null ? "" : _cfg.HotkeyBack);
+            allOk &= RegisterHotkey(HOTKEY_FORWARD, _cfg == null ? "" : _cfg.HotkeyForward);
+            _hotkeysOk = allOk;
+            Log("hotkeys registered ok=" + allOk);
         }
 
         void EnsureHotkeys()
